@@ -75,7 +75,7 @@ namespace GuassBlurTest
             this.LblBlockSize.Name = "LblBlockSize";
             this.LblBlockSize.Size = new Size(17, 12);
             this.LblBlockSize.TabIndex = 60;
-            this.LblBlockSize.Text = "10";
+            this.LblBlockSize.Text = "15";
             this.label1.AutoSize = true;
             this.label1.Location = new Point(136, 18);
             this.label1.Name = "label1";

@@ -1,0 +1,24 @@
+namespace GuassBlurTest.Properties
+{
+    internal class Resources
+    {
+        private static global::System.Resources.ResourceManager resourceMan;
+
+        internal static global::System.Resources.ResourceManager ResourceManager
+        {
+            get
+            {
+                if (resourceMan == null)
+                {
+                    resourceMan = new global::System.Resources.ResourceManager("GuassBlurTest.Properties.Resources", typeof(Resources).Assembly);
+                }
+                return resourceMan;
+            }
+        }
+
+        internal static global::System.Drawing.Bitmap _49
+        {
+            get { return (global::System.Drawing.Bitmap)ResourceManager.GetObject("_49"); }
+        }
+    }
+}

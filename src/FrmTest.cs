@@ -181,19 +181,33 @@ namespace GuassBlurTest
 
         private void CmdOpen_Click(object sender, EventArgs e)
         {
-            OpenFileDialog ofd = new OpenFileDialog();
-            ofd.RestoreDirectory = true;
-            if (ofd.ShowDialog() == DialogResult.OK)
+            using (OpenFileDialog ofd = new OpenFileDialog())
             {
-                // The old images are disposed before the new ones are assigned. Each box gets its
-                // own load of the file, so blurring the destination never changes the source
-                // bitmap.
-                PicSrc.Image.Dispose();
-                PicDest.Image.Dispose();
-                PicSrc.Image = Image.FromFile(ofd.FileName);
-                PicDest.Image = Image.FromFile(ofd.FileName);
-                ShowGuassBlurResult();
+                ofd.RestoreDirectory = true;
+                if (ofd.ShowDialog() == DialogResult.OK)
+                {
+                    // The file is loaded before the old images are disposed, so one that is no
+                    // picture is reported and leaves them in place. Each box gets its own load of
+                    // the file, so blurring the destination never changes the source bitmap.
+                    Image Src, Dest;
+                    try { Src = LoadImage(ofd.FileName); Dest = LoadImage(ofd.FileName); }
+                    catch (OutOfMemoryException) { MessageBox.Show(this, "无法打开图像：" + ofd.FileName); return; }
+                    PicSrc.Image.Dispose();
+                    PicDest.Image.Dispose();
+                    PicSrc.Image = Src;
+                    PicDest.Image = Dest;
+                    ShowGuassBlurResult();
+                }
             }
+        }
+
+        // 1- and 4-bit pictures pack several pixels in a byte, which neither blur reads: they are
+        // copied to 32 bits a pixel.
+        private static Image LoadImage(string FileName)
+        {
+            Image Img = Image.FromFile(FileName);
+            if (Image.GetPixelFormatSize(Img.PixelFormat) >= 8) { return Img; }
+            using (Img) { return new Bitmap(Img); }
         }
 
         private void FrmTest_Load(object sender, EventArgs e)

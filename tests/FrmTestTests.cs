@@ -101,7 +101,7 @@ namespace GuassBlurTest.Tests
         }
 
         // Clicks 打开图像; a timer types each of Names in turn into the dialog's File name box and
-        // clicks Open, then clicks Cancel if the dialog is still there.
+        // clicks Open, then closes the dialog or message box that is still there.
         private static void Open(FrmTest Frm, params string[] Names)
         {
             int Next = 0;
@@ -118,12 +118,12 @@ namespace GuassBlurTest.Tests
                 else
                 {
                     Answer.Stop();
-                    ((Button)Dialog.CancelButton).PerformClick();
+                    Dialog.Close();
                 }
             };
             Answer.Start();
-            Call(Frm, "CmdOpen_Click", null, EventArgs.Empty);
-            Answer.Dispose();
+            try { Call(Frm, "CmdOpen_Click", null, EventArgs.Empty); }
+            finally { Answer.Dispose(); }
         }
 
         [Fact]
@@ -131,6 +131,13 @@ namespace GuassBlurTest.Tests
         {
             string Folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "GuassBlurTest")).FullName;
             BlackWhite().Save(Path.Combine(Folder, "open.png"), ImageFormat.Png);
+            // A 1-bit picture, 8 bytes a row: black on its left half, white on its right half.
+            Bitmap Bits = new Bitmap(64, 8, PixelFormat.Format1bppIndexed);
+            BitmapData Data = Bits.LockBits(new Rectangle(0, 0, 64, 8), ImageLockMode.WriteOnly, Bits.PixelFormat);
+            Marshal.Copy(Enumerable.Range(0, 64).Select(I => (byte)(I % 8 < 4 ? 0 : 255)).ToArray(), 0, Data.Scan0, 64);
+            Bits.UnlockBits(Data);
+            Bits.Save(Path.Combine(Folder, "bits.bmp"), ImageFormat.Bmp);
+            File.WriteAllText(Path.Combine(Folder, "bad.png"), "no picture");
             using (FrmTest Frm = Show())
             {
                 PictureBox PicSrc = Field<PictureBox>(Frm, "PicSrc");
@@ -143,6 +150,14 @@ namespace GuassBlurTest.Tests
                 // As a user does: into the picture's folder first, then its name.
                 Open(Frm, Folder, "open.png");
                 Assert.Equal(0, ((Bitmap)PicSrc.Image).GetPixel(31, 0).R);
+                Assert.InRange(((Bitmap)PicDest.Image).GetPixel(31, 0).R, 1, 254);
+
+                // A 1-bit picture blurs as well; a file that is no picture leaves both boxes as
+                // they were, still blurring.
+                Open(Frm, Folder, "bits.bmp");
+                Assert.InRange(((Bitmap)PicDest.Image).GetPixel(31, 0).R, 1, 254);
+                Open(Frm, Folder, "bad.png");
+                Call(Frm, "BlockSize_Scroll", null, new ScrollEventArgs(ScrollEventType.ThumbPosition, 15));
                 Assert.InRange(((Bitmap)PicDest.Image).GetPixel(31, 0).R, 1, 254);
             }
         }

@@ -83,7 +83,7 @@ namespace GuassBlurTest
             this.label1.TabIndex = 59;
             this.BlockSize.LargeChange = 1;
             this.BlockSize.Location = new Point(168, 18);
-            this.BlockSize.Maximum = 0x7f;
+            this.BlockSize.Maximum = 127;
             this.BlockSize.Minimum = 1;
             this.BlockSize.Name = "BlockSize";
             this.BlockSize.Size = new Size(350, 17);
@@ -92,14 +92,14 @@ namespace GuassBlurTest
             this.BlockSize.Scroll += new ScrollEventHandler(this.BlockSize_Scroll);
             this.CmdOpen.Location = new Point(10, 10);
             this.CmdOpen.Name = "CmdOpen";
-            this.CmdOpen.Size = new Size(0x67, 0x1d);
-            this.CmdOpen.TabIndex = 0x39;
+            this.CmdOpen.Size = new Size(103, 29);
+            this.CmdOpen.TabIndex = 57;
             this.CmdOpen.Text = "打开图像";
             this.CmdOpen.UseVisualStyleBackColor = true;
             this.CmdOpen.Click += new EventHandler(this.CmdOpen_Click);
             base.AutoScaleDimensions = new SizeF(6f, 12f);
             base.AutoScaleMode = AutoScaleMode.Font;
-            base.ClientSize = new Size(0x487, 0x26a);
+            base.ClientSize = new Size(1159, 618);
             base.Controls.Add(this.PicDest);
             base.Controls.Add(this.PicSrc);
             base.Controls.Add(this.LblBlockSize);
